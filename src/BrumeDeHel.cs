@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using BepInEx.Configuration;
 using HarmonyLib;
-using Jotunn.Configs;
 using Jotunn.Extensions;
 using Jotunn.Managers;
 using UnityEngine;

@@ -1,6 +1,5 @@
 using BepInEx.Configuration;
 using HarmonyLib;
-using Jotunn.Configs;
 using Jotunn.Extensions;
 using UnityEngine;
 using CyriVan;

@@ -1,5 +1,4 @@
 using BepInEx.Configuration;
-using Jotunn.Configs;
 using Jotunn.Extensions;
 
 namespace CyriVan
