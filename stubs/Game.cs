@@ -122,7 +122,7 @@ public class Player : Character
     }
 
     /// <summary>Drops from that height: physics steps until landing, then the fall damage.</summary>
-    internal string Fall(float height)
+    public string Fall(float height)
     {
         m_body.position = new Vector3(0f, height, 0f);
         float air = 0f;
@@ -270,17 +270,83 @@ public class Terminal : MonoBehaviour
 {
     public void AddString(string text) => Console.WriteLine((this is Chat ? "[chat] " : "[console] ") + text);
 
-    /// <summary>A line typed in the console: the first word names a command registered through CommandManager.</summary>
+    private static readonly List<Character> creatures = new List<Character>();
+
+    /// <summary>A line typed in the console: one of the world's own, else a command registered through CommandManager.</summary>
     public void TryRunCommand(string line)
     {
         string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        if (words.Length == 0)
+        if (words.Length == 0 || RunWorldCommand(words))
             return;
         ConsoleCommand command = CommandManager.Instance.commands.Find(c => c.Name == words[0]);
         if (command == null)
             AddString("Unknown command: " + words[0]);
         else
             command.Run(words.Skip(1).ToArray(), this);
+    }
+
+    /// <summary>The world's own lines, each doing the game's part; false for any other line.</summary>
+    private bool RunWorldCommand(string[] words)
+    {
+        Player player = Player.m_localPlayer;
+        switch (words[0])
+        {
+            case "sleep":
+                if (!ZNet.instance || !ZNet.instance.IsServer())
+                {
+                    AddString("Only the world's server sleeps through the night.");
+                    return true;
+                }
+                if (player)
+                {
+                    player.m_sleeping = true;
+                    player.m_wakeTime = Time.time + 2f;
+                    AddString(player.name + " goes to bed.");
+                }
+                EnvMan.instance.SetDay(EnvMan.instance.GetDay() + 1);
+                return true;
+            case "spawn":
+                SpawnSystem.SpawnData data = new SpawnSystem.SpawnData { m_name = words.Length > 2 ? words[2] : null };
+                foreach (string[] item in words.Skip(3).Select(w => w.Split(':')))
+                    data.m_drops.Add(new KeyValuePair<GameObject, int>(new GameObject(item[0]), item.Length > 1 && int.TryParse(item[1], out int count) ? count : 1));
+                Character creature = data.m_name == null ? null : words[1] switch
+                {
+                    "wild" => new SpawnSystem().Spawn(data, Vector3.zero, false),
+                    "raid" => new SpawnSystem().Spawn(data, Vector3.zero, true),
+                    "camp" => new CreatureSpawner { m_creature = data }.Spawn(),
+                    "nest" => new SpawnArea { m_creature = data }.SpawnOne(),
+                    _ => null
+                };
+                if (creature)
+                    creatures.Add(creature);
+                AddString(creature ? creature.name + " spawns at level " + creature.GetLevel() + "." : "Usage: spawn wild|raid|camp|nest NAME [ITEM:COUNT]...");
+                return true;
+            case "kill":
+                Character victim = creatures.FindLast(c => c && c.name == words.ElementAtOrDefault(1));
+                if (!victim)
+                {
+                    AddString("No creature here by that name.");
+                    return true;
+                }
+                foreach (KeyValuePair<GameObject, int> drop in victim.GetComponent<CharacterDrop>().GenerateDropList())
+                    AddString(victim.name + " drops " + drop.Value + " " + drop.Key.name + ".");
+                Destroy(victim.gameObject);
+                return true;
+            case "fall":
+                if (player && words.Length > 1 && float.TryParse(words[1], out float height))
+                    AddString(player.Fall(height));
+                else
+                    AddString("Usage: fall METRES (the local player drops from that height)");
+                return true;
+            case "info":
+                AddString("Day " + EnvMan.instance.GetDay() + ", fog density " + RenderSettings.fogDensity.ToString("0.####")
+                    + ", food rate " + Game.m_foodRate);
+                if (player)
+                    foreach (StatusEffect se in player.GetSEMan().m_statusEffects)
+                        AddString("HUD: " + se.m_name + ": " + se.m_tooltip);
+                return true;
+        }
+        return false;
     }
 }
 

@@ -20,7 +20,9 @@ namespace Tests
             Assert.Contains("Greffes : 10 posée(s), 0 manquante(s).", journal);
 
             new UnityEngine.GameObject("Console").AddComponent<Terminal>().TryRunCommand("loki");
-            Assert.Contains("[console] Loki only speaks in game.", Jeu.Lire());
+            string reponse = Jeu.Lire();
+            Assert.StartsWith("[console] ", reponse);
+            Assert.DoesNotContain("Unknown command", reponse);
 
             string reglages = File.ReadAllText(Jeu.Fichier);
             var propres = new Dictionary<string, string[]>

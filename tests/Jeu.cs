@@ -1,6 +1,7 @@
 using System;
+using System.Globalization;
 using System.IO;
-using LokiCyriVan;
+using BepInEx;
 using UnityEngine;
 using Xunit;
 
@@ -9,22 +10,25 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// Le mod chargé une fois pour toute la série, comme BepInEx le ferait, sur un fichier de réglages
-    /// neuf ; ce qui s'affiche est lu depuis la sortie standard.
+    /// Le mod chargé une fois pour toute la série par le programme de démarrage, comme BepInEx le ferait,
+    /// sur un fichier de réglages neuf ; ce qui s'affiche est lu depuis la sortie standard.
     /// </summary>
     public static class Jeu
     {
-        public static readonly string Fichier = Path.Combine("BepInEx", "config", Plugin.ModGuid + ".cfg");
+        public static readonly string Fichier = Path.Combine("BepInEx", "config", "cyrivan.loki.cfg");
         private static readonly StringWriter ecran = new StringWriter();
-        public static readonly Plugin Plugin;
+        public static readonly BaseUnityPlugin Plugin;
         public static readonly string Chargement;
+        private static double horloge;
+        private static Terminal console;
 
         static Jeu()
         {
             if (File.Exists(Fichier))
                 File.Delete(Fichier);
+            CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
             Console.SetOut(ecran);
-            Plugin = (Plugin)new GameObject("BepInEx").AddComponent(typeof(Plugin));
+            Plugin = Program.LoadPlugin();
             Chargement = Lire();
         }
 
@@ -34,6 +38,34 @@ namespace Tests
             string texte = ecran.ToString();
             ecran.GetStringBuilder().Clear();
             return texte;
+        }
+
+        /// <summary>Quitte la partie en cours, puis en démarre une neuve, comme l'hôte, sans encore faire tourner d'image.</summary>
+        public static void NouveauMonde(string langue = "English")
+        {
+            foreach (Component objet in new Component[] { ZNet.instance, EnvMan.instance, Player.m_localPlayer, Chat.instance, MessageHud.instance })
+                if (objet)
+                    UnityEngine.Object.Destroy(objet.gameObject);
+            Attendre(0.1f);
+            Localization.instance = new Localization(langue);
+            console = Program.StartWorld("Midgard", "Ragnar");
+            Lire();
+        }
+
+        /// <summary>Fait tourner les images, 50 par seconde, pendant ce temps de jeu.</summary>
+        public static void Attendre(float secondes)
+        {
+            for (double fin = horloge + secondes; horloge < fin; horloge += 0.02)
+                MonoBehaviour.RunFrame((float)horloge);
+        }
+
+        public static float Maintenant => (float)horloge;
+
+        /// <summary>Une ligne tapée dans la console ; rend ce qui s'affiche.</summary>
+        public static string Taper(string ligne)
+        {
+            console.TryRunCommand(ligne);
+            return Lire();
         }
     }
 }
