@@ -199,6 +199,9 @@ public class EnvMan : MonoBehaviour
     {
         m_day = day;
         OnMorning();
+        if (ZNet.instance && ZNet.instance.IsServer())
+            foreach (ZNetPeer peer in ZNet.instance.GetPeers())
+                ZNet.instance.SendDay(peer, day);
     }
 
     /// <summary>Dawn: the day's number on the screen.</summary>

@@ -132,13 +132,24 @@ namespace Jotunn.Managers
     public class SynchronizationManager
     {
         public static SynchronizationManager Instance { get; } = new SynchronizationManager();
-        internal readonly List<KeyValuePair<CustomRPC, Func<ZPackage>>> initial = new List<KeyValuePair<CustomRPC, Func<ZPackage>>>();
+        private readonly List<KeyValuePair<CustomRPC, Func<ZPackage>>> initial = new List<KeyValuePair<CustomRPC, Func<ZPackage>>>();
 
         /// <summary>On a player's machine: whether the server counts this player among its admins.</summary>
         public bool PlayerIsAdmin { get; internal set; }
 
         public void AddInitialSynchronization(CustomRPC rpc, Func<ZPackage> package)
             => initial.Add(new KeyValuePair<CustomRPC, Func<ZPackage>>(rpc, package));
+
+        /// <summary>A player has joined the server: each registered package is sent to it; a null one is not.</summary>
+        internal void SendInitial(long peer)
+        {
+            foreach (KeyValuePair<CustomRPC, Func<ZPackage>> sync in initial)
+            {
+                ZPackage package = sync.Value();
+                if (package != null)
+                    sync.Key.SendPackage(peer, package);
+            }
+        }
     }
 
     public class GUIManager

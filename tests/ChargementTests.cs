@@ -19,6 +19,7 @@ namespace Tests
             sortie.WriteLine(journal);
             Assert.Contains("Greffes : 10 posée(s), 0 manquante(s).", journal);
 
+            Jeu.Lire();
             new UnityEngine.GameObject("Console").AddComponent<Terminal>().TryRunCommand("loki");
             string reponse = Jeu.Lire();
             Assert.StartsWith("[console] ", reponse);

@@ -40,15 +40,15 @@ namespace Tests
             return texte;
         }
 
-        /// <summary>Quitte la partie en cours, puis en démarre une neuve, comme l'hôte, sans encore faire tourner d'image.</summary>
-        public static void NouveauMonde(string langue = "English")
+        /// <summary>Quitte la partie en cours, puis en démarre une neuve, comme le programme de démarrage, sans encore faire tourner d'image.</summary>
+        public static void NouveauMonde(string langue = "English", string mode = "host", int port = 0, params string[] admins)
         {
             foreach (Component objet in new Component[] { ZNet.instance, EnvMan.instance, Player.m_localPlayer, Chat.instance, MessageHud.instance })
                 if (objet)
                     UnityEngine.Object.Destroy(objet.gameObject);
             Attendre(0.1f);
             Localization.instance = new Localization(langue);
-            console = Program.StartWorld("Midgard", "Ragnar");
+            console = Program.StartWorld(mode, "Midgard", "Ragnar", port, admins);
             Lire();
         }
 
@@ -57,6 +57,16 @@ namespace Tests
         {
             for (double fin = horloge + secondes; horloge < fin; horloge += 0.02)
                 MonoBehaviour.RunFrame((float)horloge);
+        }
+
+        /// <summary>Fait tourner les images, en laissant au réseau le temps de livrer, jusqu'à ce que ce texte s'affiche.</summary>
+        public static void AttendreDeVoir(string texte)
+        {
+            for (int i = 0; i < 500 && !ecran.ToString().Contains(texte); i++)
+            {
+                Attendre(0.02f);
+                System.Threading.Thread.Sleep(5);
+            }
         }
 
         public static float Maintenant => (float)horloge;

@@ -35,7 +35,7 @@ namespace Tests
         public void L_annonce_attend_le_reveil_puis_cinq_secondes_apres_l_avant_jour_sinon_trente()
         {
             Jeu.NouveauMonde();
-            Jeu.Attendre(0.1f);
+            Jeu.Attendre(1f);
             string premier = Jeu.Lire();
             Assert.Contains("[chat] <color=#F0A030>Loki</color>: ", premier);
             Assert.Matches("\\[center\\] (Hel's Mist|Odin's Feast|Feather Day)", premier);
