@@ -84,7 +84,7 @@ namespace Jotunn.Entities
 
         public void SendPackage(List<ZNetPeer> peers, ZPackage package)
         {
-            foreach (ZNetPeer peer in peers.ToList())
+            foreach (ZNetPeer peer in peers)
                 ZNet.instance.SendRPC(peer, Name, package);
         }
 

@@ -59,19 +59,16 @@ public class ZNetPeer
     internal void Send(ZPackage message)
     {
         byte[] data = message.GetArray();
-        lock (this)
+        try
         {
-            try
-            {
-                BinaryWriter writer = new BinaryWriter(m_stream);
-                writer.Write(data.Length);
-                writer.Write(data);
-                writer.Flush();
-            }
-            catch (Exception e) when (e is IOException || e is ObjectDisposedException)
-            {
-                // A closed link: the reading side drops the peer.
-            }
+            BinaryWriter writer = new BinaryWriter(m_stream);
+            writer.Write(data.Length);
+            writer.Write(data);
+            writer.Flush();
+        }
+        catch (Exception e) when (e is IOException || e is ObjectDisposedException)
+        {
+            // A closed link: the reading side drops the peer.
         }
     }
 }
