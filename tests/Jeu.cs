@@ -59,15 +59,17 @@ namespace Tests
                 MonoBehaviour.RunFrame((float)horloge);
         }
 
-        /// <summary>Fait tourner les images, en laissant au réseau le temps de livrer, jusqu'à ce que ce texte s'affiche.</summary>
-        public static void AttendreDeVoir(string texte)
+        /// <summary>Fait tourner les images, en laissant au réseau le temps de livrer, jusqu'à ce que la condition tienne.</summary>
+        public static void AttendreQue(Func<bool> fait)
         {
-            for (int i = 0; i < 500 && !ecran.ToString().Contains(texte); i++)
+            for (int i = 0; i < 500 && !fait(); i++)
             {
                 Attendre(0.02f);
                 System.Threading.Thread.Sleep(5);
             }
         }
+
+        public static void AttendreDeVoir(string texte) => AttendreQue(() => ecran.ToString().Contains(texte));
 
         public static float Maintenant => (float)horloge;
 

@@ -61,11 +61,7 @@ namespace Tests
             {
                 while (true)
                 {
-                    for (int i = 0; i < 500 && lien.Available == 0; i++)
-                    {
-                        Jeu.Attendre(0.02f);
-                        System.Threading.Thread.Sleep(5);
-                    }
+                    Jeu.AttendreQue(() => lien.Available > 0);
                     ZPackage message = new ZPackage(lecteur.ReadBytes(lecteur.ReadInt32()));
                     if (message.ReadByte() == 2 && message.ReadString() == "Caprice")
                         return new ZPackage(message.ReadByteArray());
