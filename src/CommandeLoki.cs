@@ -60,7 +60,7 @@ namespace LokiCyriVan
             if (!Horloge.Choix.Contains(demande))
             {
                 Repondre(context, Vocabulaire.TexteDuRefus(
-                    Vocabulaire.Refus("refus-inconnu", args[1]), francais, Horloge.Choix));
+                    Vocabulaire.Refus(Vocabulaire.RefusInconnu, args[1]), francais, Horloge.Choix));
                 return;
             }
 
@@ -78,7 +78,7 @@ namespace LokiCyriVan
             if (!SynchronizationManager.Instance.PlayerIsAdmin)
             {
                 Repondre(context, Vocabulaire.TexteDuRefus(
-                    Vocabulaire.Refus("refus-pas-admin", null), francais, Horloge.Choix));
+                    Vocabulaire.Refus(Vocabulaire.RefusPasAdmin, null), francais, Horloge.Choix));
                 return;
             }
 
