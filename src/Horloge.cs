@@ -60,7 +60,7 @@ namespace LokiCyriVan
             string id;
             if (choix == Vocabulaire.Aucun)
             {
-                id = "";
+                id = Tirage.Calme;
             }
             else if (choix == Vocabulaire.Hasard)
             {

@@ -53,7 +53,7 @@ namespace LokiCyriVan
             paquet.Write(PaquetEtat);
             paquet.Write(Etat.Jour);
             // A calm day is sent as an empty id, which Caprice.Par maps back to no whim.
-            paquet.Write(Etat.Actif != null ? Etat.Actif.Id : "");
+            paquet.Write(Etat.Actif != null ? Etat.Actif.Id : Tirage.Calme);
             paquet.Write(Etat.Force);
             return paquet;
         }
